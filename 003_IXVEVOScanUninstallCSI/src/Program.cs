@@ -1,0 +1,55 @@
+using System;
+using Microsoft.Win32;
+
+namespace IXVEVO.ScanUninstall.CSI
+{
+    class Program
+    {
+        static readonly NLog.Logger _log = NLog.LogManager.GetLogger("ScanUninstall");
+
+		/// <summary>
+		/// Launch uninstaller
+		/// </summary>
+        static void Main(string[] args)
+        {
+			try
+			{
+				string uninstString = (string)Registry.GetValue(args[0], "UninstallString_HPSilent", null);
+				_log.Debug("UninstallString retrieved from {0} : {1}", args[0], uninstString);
+				if(!String.IsNullOrEmpty(uninstString))
+				{
+				    ProcessStart ps = new ProcessStart();
+					// Every "/S" is removed from the stored string and one "/S" is passed as the
+					// argument instead.
+					string sanitizedArgs = uninstString.Replace("/S", "");
+					string sInput = sanitizedArgs;
+
+					// Paths that are not quoted get wrapped in quotes, so a path with spaces is
+					// passed as a single file name.
+					if (!sanitizedArgs.StartsWith("\""))
+					{
+						_log.Debug("Adding quotes");
+						sanitizedArgs = String.Format("\"{0}\"",sInput);
+					}
+					
+					ps.Setup(sanitizedArgs, "/S");
+					_log.Debug("Process to start {0} {1}", ps.PSI.FileName, ps.PSI.Arguments);
+					ps.Start();
+					// The two second pause gives the uninstaller time to start its child processes
+					// before the process tree is walked.
+					System.Threading.Thread.Sleep(2000);
+					ps.WaitForCompletion();
+					_log.Debug("Process completed");
+				}
+				else
+				{
+					_log.Debug("Registry value is null or empty");
+				}
+				
+			} catch( Exception e)
+			{
+				_log.Debug("Exception encountered : {0}", e);
+			}  	
+        }
+    }
+}
