@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using System.IO;
 using Caliburn.Micro;
 using NLog;
+using LogManager = NLog.LogManager;
 using HP.AppData;
 using HP.MdnsDiscovery;
 using HP.PrinterDiscovery;
@@ -382,7 +383,7 @@ namespace DiscoverPrinter
                 _log.Error(exceptionObj.ToString(), "Exception writing file {0}", this.FileName);
                 var errorMsg = exceptionObj.Message + " - Unable to write file : " + this.FileName;
 
-                _eventAggregator.PublishOnCurrentThread(errorMsg);
+                _eventAggregator.PublishOnCurrentThreadAsync(errorMsg);
 
                 // Leaves IsInitialized false, so the save methods refuse to run.
                 return;
@@ -408,7 +409,7 @@ namespace DiscoverPrinter
                     _log.Error(exceptionObj.ToString(), "Exception deleting or backing up file {0}", oldFileName);
                     var errorMsg = exceptionObj.Message + " - Unable to delete or backup file : " + oldFileName;
 
-                    _eventAggregator.PublishOnCurrentThread(errorMsg);
+                    _eventAggregator.PublishOnCurrentThreadAsync(errorMsg);
 
                     return;
                 }
@@ -498,14 +499,14 @@ namespace DiscoverPrinter
             {
                 _log.Error(ex.ToString(), "Exception writing file {0}", this.FileName);
                 var errorMsg = ex.Message + " - Unable to write file : " + this.FileName;
-                _eventAggregator.PublishOnCurrentThread(errorMsg);
+                _eventAggregator.PublishOnCurrentThreadAsync(errorMsg);
                 return false;
             }
             catch (Exception ex)
             {
                 _log.Error(ex.ToString(), "Exception encountered saving file {0}", this.FileName);
                 var errorMsg = ex.Message + " - Unable to save file : " + this.FileName;
-                _eventAggregator.PublishOnCurrentThread(errorMsg);
+                _eventAggregator.PublishOnCurrentThreadAsync(errorMsg);
                 return false;
             }
 
@@ -549,14 +550,14 @@ namespace DiscoverPrinter
             {
                 _log.Error(ex.ToString(), "Exception writing file {0}", FileName);
                 var errorMsg = ex.Message + " - Unable to write file : " + FileName;
-                _eventAggregator.PublishOnCurrentThread(errorMsg);
+                _eventAggregator.PublishOnCurrentThreadAsync(errorMsg);
                 return;
             }
             catch (Exception ex)
             {
                 _log.Error(ex.ToString(), "Exception encountered saving file {0}", FileName);
                 var errorMsg = ex.Message + " - Unable to save file : " + FileName;
-                _eventAggregator.PublishOnCurrentThread(errorMsg);
+                _eventAggregator.PublishOnCurrentThreadAsync(errorMsg);
                 return;
             }
         }
