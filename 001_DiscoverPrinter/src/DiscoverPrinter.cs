@@ -145,7 +145,7 @@ namespace DiscoverPrinter
     /// One JSON entry per printer; with NullValueHandling.Ignore a null string such as HostName is
     /// omitted from the file.
     /// </summary>
-    class Installer_NetworkPrinter
+    public class Installer_NetworkPrinter
     {
         public string ModelName { get; set; } = null;
         public string IPv4Address { get; set; } = null;

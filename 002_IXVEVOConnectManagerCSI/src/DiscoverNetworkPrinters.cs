@@ -39,9 +39,9 @@ namespace IXVEVO.ConnectManager.CSI
             parameter = type.ToString() + " " + value;
             m_logger.LogInfo(@"DiscoverNetworkPrinters:StartProcess Parameter: " + parameter, LogCat.CSPProcess);
             m_logger.LogInfo(@"DiscoverNetworkPrinters:StartProcess Parameter: " + System.IO.Directory.GetCurrentDirectory(), LogCat.CSPProcess);
-            // The relative path resolves against the current directory logged above, not the
-            // assembly folder, so launching from elsewhere makes Start throw.
-            processInfo = new ProcessStartInfo(@"DiscoverPrinter\DiscoverPrinter.exe", parameter);
+            // The path is built on the current directory logged above, not the assembly folder, so
+            // launching from elsewhere makes Start throw.
+            processInfo = new ProcessStartInfo(Path.Combine(Directory.GetCurrentDirectory(), "DiscoverPrinter", "DiscoverPrinter.exe"), parameter);
 
             try
             {
@@ -69,7 +69,7 @@ namespace IXVEVO.ConnectManager.CSI
                     // trailing newline the helper prints stays in it.
                     fileName = output.ToString();
                     m_logger.LogInfo(@"DiscoverNetworkPrinters:StartProcess - File Name: " + fileName, LogCat.CSPProcess);
-                    returnValue = ReturnStatusType.OK;
+                    returnValue = ReturnStatusType.Successful;
                 }
                 else
                 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using IXVEVO.CommonTools.CSI;
+using DiscoverPrinter;
 using Newtonsoft.Json;
 using System.IO;
 using System.Net;
@@ -766,7 +767,7 @@ namespace IXVEVO.ConnectManager.CSI
                 for (int i = 0; i < numberOfRetries; i++)
                 {
                     m_logger.LogInfo("Starting search (" + i + ") for all devices. ");
-                    if (ReturnStatusType.InProgress == this.StartDeviceDiscovery(searchString, wsowApFound.StaIpV4Address, DeviceDiscoveryType.DirectIPDiscovery_Device))
+                    if (ReturnStatusType.Successful == this.StartDeviceDiscovery(searchString, wsowApFound.StaIpV4Address, DeviceDiscoveryType.DirectIPDiscovery_Device))
                     {
                         WaitForDeviceDiscoveryToComplete();
                         List<Installer_NetworkPrinter> discoveredDevices = this.GetDiscoveredDevices();
@@ -789,7 +790,7 @@ namespace IXVEVO.ConnectManager.CSI
             for (int i=0; i<numberOfRetries; i++)
             {
                 m_logger.LogInfo("Starting search (" + i + ") for all devices. ");
-                if (ReturnStatusType.InProgress == this.StartDeviceDiscovery(searchString, string.Empty, DeviceDiscoveryType.WiFiDirectoryPublishing))
+                if (ReturnStatusType.Successful == this.StartDeviceDiscovery(searchString, string.Empty, DeviceDiscoveryType.WiFiDirectoryPublishing))
                 {
                     WaitForDeviceDiscoveryToComplete();
                     List<Installer_NetworkPrinter> discoveredDevices = this.GetDiscoveredDevices();
