@@ -17,7 +17,9 @@ namespace IXVEVO.ScanUninstall.CSI
 			_log.Debug("ProcessStart ProcessName: " + processName);
 			_log.Debug("ProcessStart Arguments: " + arguments);
 			m_process = new Process();
-			PSI = new ProcessStartInfo(processName)
+			// Mono starts no file name wrapped in quotes, so the quotes, and the spaces inside them,
+			// are taken off its ends; the name is passed whole, spaces and all.
+			PSI = new ProcessStartInfo(processName.Trim('"', ' '))
 			{
 				Arguments = arguments,
 				RedirectStandardOutput = true,

@@ -24,8 +24,8 @@ namespace IXVEVO.ScanUninstall.CSI
 					string sanitizedArgs = uninstString.Replace("/S", "");
 					string sInput = sanitizedArgs;
 
-					// Paths that are not quoted get wrapped in quotes, so a path with spaces is
-					// passed as a single file name.
+					// Paths that are not quoted get wrapped in quotes; Setup takes them off again and
+					// passes the path with its spaces as a single file name.
 					if (!sanitizedArgs.StartsWith("\""))
 					{
 						_log.Debug("Adding quotes");
