@@ -28,12 +28,10 @@ namespace HP.PrinterDiscovery
         private const string PortsKey = @"SYSTEM\CurrentControlSet\Control\Print\Monitors\Standard TCP/IP Port\Ports";
         private static readonly TimeSpan ListenWindow = TimeSpan.FromSeconds(3);
         private readonly List<IDiscoveryProvider> _providers;
-        private readonly IEventAggregator _eventAggregator;
 
         public DiscoveryManager(IEnumerable<IDiscoveryProvider> providers, IEventAggregator eventAggregator)
         {
             _providers = providers.ToList();
-            _eventAggregator = eventAggregator;
         }
 
         public List<IHpDevice> AllNetworkPrinterList { get; private set; }

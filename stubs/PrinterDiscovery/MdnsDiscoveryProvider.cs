@@ -19,13 +19,11 @@ namespace HP.MdnsDiscovery
     {
         private static readonly DomainName ServiceType = new DomainName("_ipp._tcp.local");
         private static readonly TimeSpan QueryInterval = TimeSpan.FromSeconds(1);
-        private readonly IEventAggregator _eventAggregator;
         private readonly Func<IEnumerable<NetworkInterface>, IEnumerable<NetworkInterface>> _nicFilter;
 
         /// <param name="nicFilter">Picks the interfaces to browse on; null browses on every one.</param>
         public MdnsDiscoveryProvider(IEventAggregator eventAggregator, Func<IEnumerable<NetworkInterface>, IEnumerable<NetworkInterface>> nicFilter)
         {
-            _eventAggregator = eventAggregator;
             _nicFilter = nicFilter;
         }
 

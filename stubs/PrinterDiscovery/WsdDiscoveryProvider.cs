@@ -27,11 +27,10 @@ namespace HP.WsdDiscovery
             "<wsa:ReplyTo><wsa:Address>http://schemas.xmlsoap.org/ws/2004/08/addressing/role/anonymous</wsa:Address></wsa:ReplyTo></soap:Header>" +
             "<soap:Body>{3}</soap:Body></soap:Envelope>";
         private static readonly IPEndPoint DiscoveryEndPoint = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 3702);
-        private readonly IEventAggregator _eventAggregator;
 
+        /// <param name="eventAggregator">Taken as DiscoverPrinter passes it; this stand-in publishes nothing.</param>
         public WsdDiscoveryProvider(IEventAggregator eventAggregator)
         {
-            _eventAggregator = eventAggregator;
         }
 
         public async Task<List<IHpDevice>> Discover(TimeSpan window)
