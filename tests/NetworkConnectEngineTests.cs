@@ -1,5 +1,8 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using DiscoverPrinter;
 using IXVEVO.CommonTools.CSI;
 using IXVEVO.ConnectManager.CSI;
@@ -78,6 +81,33 @@ namespace Tests
 
             engine.StartDeviceDiscovery("", "", DeviceDiscoveryType.All);
             Assert.Equal(_printers.Select(p => p[0]).OrderBy(m => m), engine.GetDiscoveredDevices().Select(d => d.ModelName).OrderBy(m => m));
+        }
+
+        [Fact]
+        public void Discovery_ReadsTheHelpersPath_ThoughTheHelperWritesMoreToStandardErrorThanAPipeHolds()
+        {
+            // A helper of its own folder that writes its diagnostics first, then the path of a results file.
+            var folder = Path.Combine(Path.GetTempPath(), "noisy-helper");
+            var results = Path.Combine(folder, "printers.json");
+            var helper = Path.Combine(folder, "DiscoverPrinter", "DiscoverPrinter.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(helper));
+            File.WriteAllText(results, "[{\"ModelName\":\"" + _printers[0][0] + "\"}]");
+            File.WriteAllText(helper, "#!/bin/sh\nhead -c 200000 /dev/zero >&2\nprintf %s " + results + "\nexit 1\n");
+            Process.Start("chmod", "+x " + helper).WaitForExit();
+            try
+            {
+                Directory.SetCurrentDirectory(folder);
+                var engine = Engine();
+                var discovery = Task.Run(() => engine.StartDeviceDiscovery("", "", DeviceDiscoveryType.All));
+                Assert.True(discovery.Wait(TimeSpan.FromSeconds(30)), "the helper's standard error is never read");
+                Assert.Equal(ReturnStatusType.Successful, discovery.Result);
+                Assert.Equal(_printers[0][0], engine.GetDiscoveredDevices().Single().ModelName);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(Programs.Folder);
+                Directory.Delete(folder, true);
+            }
         }
 
         [Fact]

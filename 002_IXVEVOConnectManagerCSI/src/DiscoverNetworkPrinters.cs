@@ -53,6 +53,8 @@ namespace IXVEVO.ConnectManager.CSI
                 processInfo.RedirectStandardOutput = true;
                 process.StartInfo = processInfo;
                 process.Start();
+                // Stderr is drained in the background, so the helper cannot block on it either.
+                process.BeginErrorReadLine();
 
                 // Stdout is read to the end before waiting for exit, so the helper cannot block on
                 // a full output pipe while this thread waits for it to finish.
@@ -84,6 +86,7 @@ namespace IXVEVO.ConnectManager.CSI
                 returnValue = ReturnStatusType.ERROR;
 
             }
+            process.Dispose();
             m_logger.LogInfo(@"DiscoverNetworkPrinters:StartProcess - result: " + returnValue, LogCat.CSPProcess);
             return returnValue;
         }
