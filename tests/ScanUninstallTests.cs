@@ -8,8 +8,10 @@ namespace Tests
 {
     public class ScanUninstallTests
     {
-        [Fact]
-        public void RunsTheSilentUninstallerNamedInTheRegistry_AndWaitsForIt()
+        [Theory]
+        [InlineData(" /S", "/S")]
+        [InlineData(" /S /norestart", "/S /norestart")]
+        public void RunsTheSilentUninstallerNamedInTheRegistry_AndWaitsForIt(string stored, string arguments)
         {
             // A folder whose name has a space; the uninstaller records its arguments and, after a child
             // process of its own has slept, writes a marker.
@@ -23,7 +25,7 @@ namespace Tests
             {
                 using (var product = Registry.CurrentUser.CreateSubKey(key))
                 {
-                    product.SetValue("UninstallString_HPSilent", uninstaller + " /S");
+                    product.SetValue("UninstallString_HPSilent", uninstaller + stored);
                 }
                 Directory.SetCurrentDirectory(folder);
 
@@ -31,7 +33,7 @@ namespace Tests
                 Programs.Run("ScanUninstall.exe", @"HKEY_CURRENT_USER\" + key);
 
                 Assert.True(File.Exists(Path.Combine(folder, "done")));
-                Assert.Equal("/S", File.ReadAllText(Path.Combine(folder, "args")).Trim());
+                Assert.Equal(arguments, File.ReadAllText(Path.Combine(folder, "args")).Trim());
                 // Not the 2 s + 10 s fixed pause taken when the process tree can't be read.
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10), clock.Elapsed.ToString());
             }

@@ -20,8 +20,17 @@ namespace IXVEVO.ScanUninstall.CSI
 				{
 				    ProcessStart ps = new ProcessStart();
 					// Every "/S" is removed from the stored string and one "/S" is passed as the
-					// argument instead.
+					// first argument instead.
 					string sanitizedArgs = uninstString.Replace("/S", "");
+					// The path ends at its closing quote or, unquoted, where its first switch begins;
+					// the switches after it follow "/S".
+					string switches = "";
+					int pathEnd = sanitizedArgs.StartsWith("\"") ? sanitizedArgs.IndexOf('"', 1) + 1 : sanitizedArgs.IndexOf(" /");
+					if (pathEnd > 0)
+					{
+						switches = sanitizedArgs.Substring(pathEnd);
+						sanitizedArgs = sanitizedArgs.Remove(pathEnd);
+					}
 					string sInput = sanitizedArgs;
 
 					// Paths that are not quoted get wrapped in quotes; Setup takes them off again and
@@ -32,7 +41,7 @@ namespace IXVEVO.ScanUninstall.CSI
 						sanitizedArgs = String.Format("\"{0}\"",sInput);
 					}
 					
-					ps.Setup(sanitizedArgs, "/S");
+					ps.Setup(sanitizedArgs, "/S" + switches);
 					_log.Debug("Process to start {0} {1}", ps.PSI.FileName, ps.PSI.Arguments);
 					ps.Start();
 					// The two second pause gives the uninstaller time to start its child processes
@@ -49,6 +58,7 @@ namespace IXVEVO.ScanUninstall.CSI
 			} catch( Exception e)
 			{
 				_log.Debug("Exception encountered : {0}", e);
+				Environment.ExitCode = 1;
 			}  	
         }
     }
