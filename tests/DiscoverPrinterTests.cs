@@ -47,6 +47,21 @@ namespace Tests
         }
 
         [Fact]
+        public void All_PrintsNoPath_WhenTheFileCantBeWritten()
+        {
+            File.Delete(JsonFile);
+            Directory.CreateDirectory(JsonFile);
+            try
+            {
+                Assert.Equal("", Programs.Run(Program, "All").Item2);
+            }
+            finally
+            {
+                Directory.Delete(JsonFile);
+            }
+        }
+
+        [Fact]
         public void Wired_SavesThePrintersOnTheEthernetLink()
         {
             Assert.Equal(Programs.Printers().Select(p => p[0]).OrderBy(m => m), Models(Discover("Wired")));

@@ -134,9 +134,9 @@ namespace DiscoverPrinter
                 _log.Debug("Start Discovery exception: {0}", ex.Message);
             }
             
-            // Reached after a save and also after a logged exception; both return the same fixed
-            // path.
-            return _printerDataFile.FileName;
+            // Reached after a save and also after a logged exception; only a successful save
+            // returns the path, anything else the empty string that Main prints as nothing.
+            return result ? _printerDataFile.FileName : "";
         }
         #endregion
     }
@@ -443,7 +443,7 @@ namespace DiscoverPrinter
                 throw new InvalidOperationException("Initialize() must be called before calling this method.");
             }
 
-            if (string.IsNullOrEmpty(printer.IpAddress.ToString()))
+            if (string.IsNullOrEmpty(printer.IpAddress?.ToString()))
             {
                 throw new ArgumentException("Printer IP Address can not be null or empty.");
             }
