@@ -408,9 +408,13 @@ namespace IXVEVO.ConnectManager.CSI
             uint Idx, numIpv6Addr;
             try
             {
-                // Only an exception is treated as failure here. The buffer contents and count are
-                // copied to the device whatever code the SDK returns.
+                // An exception or a failure code leaves the device as it was; only a successful
+                // call copies the buffer contents and count to it.
                 SdiSdkReturnCode result = m_sdiSdk.GetIPv6Addresses(networkDevice.Index, ipv6addr, bufferSize, out numIpv6Addr, out Idx);
+                if (result != SdiSdkReturnCode.Success)
+                {
+                    return ReturnStatusType.Failed;
+                }
             }
             catch (Exception ex)
             {
