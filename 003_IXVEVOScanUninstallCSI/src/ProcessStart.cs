@@ -105,7 +105,10 @@ namespace IXVEVO.ScanUninstall.CSI
 				foreach (ManagementObject mo in moc)
 				{
 					WaitForProcessAndChildren(Convert.ToInt32(mo["ProcessID"]));
+					mo.Dispose();
 				}
+				moc.Dispose();
+				searcher.Dispose();
 				// A process that has exited between listing and lookup throws ArgumentException,
 				// which is treated as already finished.
 				try
@@ -113,6 +116,7 @@ namespace IXVEVO.ScanUninstall.CSI
 					Process proc = Process.GetProcessById(pid);		        
 					_log.Debug("Waiting for {0} to complete", proc.ProcessName);
 					proc.WaitForExit();
+					proc.Dispose();
 				}
 				catch (ArgumentException)
 				{

@@ -1,6 +1,6 @@
 // Stand-in for System.Management (WMI), which Mono does not implement: it answers the one query that
 // ScanUninstall's ProcessStart makes, "Select * From Win32_Process Where ParentProcessID=N", from
-// the parent id in each /proc/<pid>/stat.
+// the parent id in each /proc/<pid>/stat. It holds no handles, so Dispose releases nothing.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string _query;
 
@@ -46,9 +46,11 @@ namespace System.Management
             }
             return new ManagementObjectCollection(children);
         }
+
+        public void Dispose() { }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
 
@@ -61,9 +63,11 @@ namespace System.Management
         {
             return _objects.GetEnumerator();
         }
+
+        public void Dispose() { }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private readonly uint _processId;
 
@@ -83,5 +87,7 @@ namespace System.Management
                 return _processId;
             }
         }
+
+        public void Dispose() { }
     }
 }
