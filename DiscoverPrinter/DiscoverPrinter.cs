@@ -366,7 +366,6 @@ namespace DiscoverPrinter
         {
             
             this.IsInitialized = false;
-            string errMsg = string.Empty;
 
             this.SetFilePath();
 
@@ -428,10 +427,8 @@ namespace DiscoverPrinter
         {
             // The data file is always printers.json directly in the temp folder; FilePath keeps
             // the trailing separator GetTempPath returns.
-            string userCommonDocumentsPath = Path.GetTempPath();
-
-            this.FilePath = userCommonDocumentsPath;
-            this.FileName = Path.Combine(userCommonDocumentsPath, DATA_FILE_NAME + DATA_FILE_EXTENSION);
+            this.FilePath = Path.GetTempPath();
+            this.FileName = Path.Combine(this.FilePath, DATA_FILE_NAME + DATA_FILE_EXTENSION);
         }
         #endregion
 
@@ -650,8 +647,7 @@ namespace DiscoverPrinter
             // Stops at the first match; an empty list yields false.
             foreach (var option in
                 from printer in this.PrinterList
-                let printerexists1 = ObjectsMatch(printer.IpAddress, address)
-                select printerexists1)
+                select ObjectsMatch(printer.IpAddress, address))
             {
                 printerexists = option;
                 if (printerexists)
