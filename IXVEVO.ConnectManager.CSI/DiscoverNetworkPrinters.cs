@@ -50,7 +50,6 @@ namespace IXVEVO.ConnectManager.CSI
                 processInfo.UseShellExecute = false;
                 processInfo.CreateNoWindow = true;
                 processInfo.RedirectStandardError = true;
-                processInfo.RedirectStandardOutput = true;
                 process.StartInfo = processInfo;
                 process.Start();
                 // Stderr is drained in the background, so the helper cannot block on it either.
@@ -69,7 +68,7 @@ namespace IXVEVO.ConnectManager.CSI
                 {
                     // The whole stdout text becomes the file name, with nothing trimmed, so any
                     // trailing newline the helper prints stays in it.
-                    fileName = output.ToString();
+                    fileName = output;
                     m_logger.LogInfo(@"DiscoverNetworkPrinters:StartProcess - File Name: " + fileName, LogCat.CSPProcess);
                     returnValue = ReturnStatusType.Successful;
                 }

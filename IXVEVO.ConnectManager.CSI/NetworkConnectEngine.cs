@@ -708,7 +708,7 @@ namespace IXVEVO.ConnectManager.CSI
 
                 // An empty address or the literal "IPv6" makes the port target the host name
                 // instead of an IPv4 address.
-                if (networkDevice.IPv4Address.ToString() == string.Empty || networkDevice.IPv4Address.ToString() == "IPv6")
+                if (networkDevice.IPv4Address == string.Empty || networkDevice.IPv4Address == "IPv6")
                 {
                     if (networkDevice.HostName == null)
                     {
