@@ -29,7 +29,6 @@ namespace IXVEVO.ScanUninstall.CSI
 				RedirectStandardError = true
 
 			};
-			PSI.RedirectStandardOutput = true;
 		}
 		/// <summary>
 		/// An empty or null directory means processName is used as given and no working directory
@@ -96,8 +95,6 @@ namespace IXVEVO.ScanUninstall.CSI
 		{
 			try
 			{
-				Process[] processlist = Process.GetProcesses();
-
 				// The query lists direct children only; recursion reaches deeper descendants.
 				ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"Select * From Win32_Process Where ParentProcessID=" + pid);
 				ManagementObjectCollection moc = searcher.Get();

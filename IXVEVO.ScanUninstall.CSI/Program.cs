@@ -31,14 +31,13 @@ namespace IXVEVO.ScanUninstall.CSI
 						switches = sanitizedArgs.Substring(pathEnd);
 						sanitizedArgs = sanitizedArgs.Remove(pathEnd);
 					}
-					string sInput = sanitizedArgs;
 
 					// Paths that are not quoted get wrapped in quotes; Setup takes them off again and
 					// passes the path with its spaces as a single file name.
 					if (!sanitizedArgs.StartsWith("\""))
 					{
 						_log.Debug("Adding quotes");
-						sanitizedArgs = String.Format("\"{0}\"",sInput);
+						sanitizedArgs = String.Format("\"{0}\"",sanitizedArgs);
 					}
 					
 					ps.Setup(sanitizedArgs, "/S" + switches);
